@@ -81,6 +81,11 @@ namespace BuffedMonsters
 		/// Filled in when the version check fails, and appended to the connection failure panel.
 		/// </summary>
 		public static string connectionError = "";
+
+		/// <summary>
+		/// Held here: a watcher that nothing references is collected and stops raising events.
+		/// </summary>
+		private FileSystemWatcher _configWatcher;
 		
 
 		/// <summary>
@@ -108,7 +113,7 @@ namespace BuffedMonsters
 		/// </summary>
 		private void ConfigWatcher()
 		{
-			var fileSystemWatcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath,
+			var fileSystemWatcher = _configWatcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath,
 				configFileName)
 			{
 				SynchronizingObject = BepInEx.ThreadingHelper.SynchronizingObject,
@@ -154,7 +159,7 @@ namespace BuffedMonsters
 				new ConfigDescription(
 					"Overall damage multiplier relative to the buff difficulty.\nDon't set this too high if you don't want to get one shot by monsters",
 					new AcceptableValueRange<float>(0.0001f, 1),
-					new ConfigurationManagerAttributes {ShowRangeAsPercent = false}));
+					new Functions.ConfigurationManagerAttributes {ShowRangeAsPercent = false}));
 
 			Assembly assembly = Assembly.GetExecutingAssembly();
 			// Applies every HarmonyPatch class in this assembly, including the version check and
@@ -166,7 +171,22 @@ namespace BuffedMonsters
 		private void OnDestroy()
 		{
 			Config.Save();
-			_harmony.UnpatchSelf();
+			_harmony.UnpatchAll(_harmony.Id);
 		}
+
+		public enum Toggle
+		{
+			Off,
+			On
+		}
+	}
+
+	public enum BuffedDifficulty
+	{
+		Normal,
+		Average,
+		Extreme,
+		Nightmare,
+		Psychotic
 	}
 }
