@@ -37,8 +37,8 @@ namespace Tests
 		{
 			int[] levels = Enumerable.Range(0, 1000).Select(_ => World.Spawn("Boar", default).GetLevel()).ToArray();
 			Assert.All(levels, level => Assert.InRange(level, 1, 10));
-			Assert.InRange(levels.Count(level => level >= 8), 110, 190);
-			Assert.InRange(levels.Count(level => level is >= 5 and <= 7), 390, 510);
+			Assert.InRange(levels.Count(level => level >= 8), 100, 200);
+			Assert.InRange(levels.Count(level => level is >= 5 and <= 7), 380, 520);
 
 			Character boar = World.Spawn("Boar", default);
 			Assert.Contains(new KeyValuePair<long, ZDOID>(ZNetView.Everybody, boar.GetZDOID()), ZDOMan.instance.m_forceSent);

@@ -31,9 +31,9 @@ namespace BuffedMonsters.Patches
 
 			Random randomMaxValue = new Random();
 			Random randomLevel = new Random();
-			// The roll covers 1 to 100. Rolls 1 to 14 give a high level, 15 to 59 a mid level, and
-			// 60 to 99 a low level. A roll of 100 leaves rndLevel at 0.
-			int rndRange = randomMaxValue.Next(1, lowPivot + 1);
+			// The roll covers 0 to 99. Rolls 0 to 14 give a high level, 15 to 59 a mid level, and
+			// 60 to 99 a low level.
+			int rndRange = randomMaxValue.Next(0, lowPivot);
 
 			int rndLevel = 0;
 			rndRange -= highPivot;

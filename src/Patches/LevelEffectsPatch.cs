@@ -107,8 +107,8 @@ namespace BuffedMonsters.Patches
             hue = levelSetup.m_hue;
             saturation = levelSetup.m_saturation;
             value = levelSetup.m_value;
-            // The original method still runs afterwards and can overwrite these values.
-            return true;
+            // The tier's colours stand; the original method would overwrite them by raw level.
+            return false;
 		}
     }
 }

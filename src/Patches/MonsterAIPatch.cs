@@ -43,24 +43,23 @@ public class MonsterAIPatch
                         if (prefab1 != null)
                             for (var i = 0; i <= 0; i++)
                             {
+                                // The flag goes on the shared prefab before the copy is made, so
+                                // the copy hunts the player; the reset below clears it.
+                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 // Creatures land within 6 units of the boss. The summon effect is
                                 // placed at the same spot so it plays where each creature appears.
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
                                 Object.Instantiate(prefab1, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
-                                // This changes the shared prefab, not the copy just spawned, so it
-                                // applies to copies instantiated after this point until the reset
-                                // below.
-                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                             }
 
                         if (prefab2 != null)
                             for (var i = 0; i <= 0; i++)
                             {
+                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
                                 Object.Instantiate(prefab2, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
-                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                             }
 
                         // Trigger names must match each boss's animator parameters exactly, which
@@ -74,19 +73,19 @@ public class MonsterAIPatch
                         if (prefab1 != null)
                             for (var i = 0; i <= 0; i++)
                             {
+                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
                                 Object.Instantiate(prefab1, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
-                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                             }
 
                         if (prefab2 != null)
                             for (var i = 0; i <= 0; i++)
                             {
+                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
                                 Object.Instantiate(prefab2, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
-                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                             }
 
                         animator.SetTrigger("Jump");
@@ -98,19 +97,19 @@ public class MonsterAIPatch
                         if (prefab1 != null)
                             for (var i = 0; i <= 0; i++)
                             {
+                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
                                 Object.Instantiate(prefab1, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
-                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                             }
 
                         if (prefab2 != null)
                             for (var i = 0; i <= 0; i++)
                             {
+                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
                                 Object.Instantiate(prefab2, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
-                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                             }
 
                         animator.SetTrigger("Jump");
