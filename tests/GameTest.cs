@@ -32,6 +32,8 @@ namespace Tests
 
 		public void Dispose()
 		{
+			foreach (ZNetPeer peer in znet.GetPeers().ToArray())
+				znet.Disconnect(peer);
 			foreach (Character character in Character.s_characters.ToArray())
 				Object.Destroy(character.gameObject);
 			Character.s_characters.Clear();
