@@ -86,6 +86,8 @@ namespace Example
 			Console.WriteLine("Connected; running with:");
 			PrintSettings();
 			Run(znet, 3000);
+			Console.WriteLine("Still connected; running with:");
+			PrintSettings();
 			znet.Disconnect(znet.GetPeers()[0]);
 			Console.WriteLine("Disconnected; running with:");
 			PrintSettings();

@@ -103,6 +103,12 @@ namespace Tests
 			}
 		}
 
+		private static string ServerConfig(string locked) =>
+			$"[1- ServerSync]\nLock Configuration = {locked}\n[2- General]\nBuff Difficulty = Psychotic\nOverall Damage Multiplier = 0.5\n";
+
+		private static bool IsSourceOfTruth() =>
+			((ServerSync.ConfigSync)typeof(Plugin).GetField("_configSync", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).IsSourceOfTruth;
+
 		private void Connect(Server server)
 		{
 			znet.Connect("127.0.0.1", server.Port);
@@ -164,6 +170,47 @@ namespace Tests
 			menu.ShowConnectError();
 			Assert.Equal("ErrorVersion\nBuffedMonsters Installed: 1.1.0\n Needed: 2.0.0", menu.m_connectionFailedError.text);
 			Assert.Equal(25, menu.m_connectionFailedError.resizeTextMaxSize);
+		}
+
+		[Fact]
+		public void ALockedServersSettings_ReachItsClient_AndGiveWayToTheClientsOwnOnDisconnect()
+		{
+			using Server server = new(ServerConfig("On"));
+			Connect(server);
+			WaitFor(() => Plugin._buffedDifficulty.Value == BuffedDifficulty.Psychotic, znet.Update);
+			Assert.Equal(0.5f, Plugin._baseDamageMultiplier.Value);
+			Assert.False(IsSourceOfTruth());
+
+			EditConfig(server.ConfigPath, "Buff Difficulty = Psychotic", "Buff Difficulty = Extreme");
+			WaitFor(() => Plugin._buffedDifficulty.Value == BuffedDifficulty.Extreme, znet.Update);
+
+			znet.Disconnect(znet.GetPeers()[0]);
+			Assert.Equal((BuffedDifficulty.Normal, 0.0999f), (Plugin._buffedDifficulty.Value, Plugin._baseDamageMultiplier.Value));
+			Assert.True(IsSourceOfTruth());
+		}
+
+		[Fact]
+		public void ALockedClientsOwnEdit_WaitsUntilItDisconnects()
+		{
+			using Server server = new(ServerConfig("On"));
+			Connect(server);
+			WaitFor(() => Plugin._buffedDifficulty.Value == BuffedDifficulty.Psychotic, znet.Update);
+
+			EditConfig(ConfigPath, "Buff Difficulty = Normal", "Buff Difficulty = Average");
+			plugin.GetComponent<Plugin>().Config.Reload();
+			Assert.Equal(BuffedDifficulty.Psychotic, Plugin._buffedDifficulty.Value);
+
+			znet.Disconnect(znet.GetPeers()[0]);
+			Assert.Equal(BuffedDifficulty.Average, Plugin._buffedDifficulty.Value);
+		}
+
+		[Fact]
+		public void WithTheLockOff_AClientKeepsItsOwnSettings()
+		{
+			using Server server = new(ServerConfig("Off"));
+			Connect(server);
+			WaitFor(() => !IsSourceOfTruth(), znet.Update);
+			Assert.Equal((BuffedDifficulty.Normal, 0.0999f), (Plugin._buffedDifficulty.Value, Plugin._baseDamageMultiplier.Value));
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace Tests
 			{
 				"Character.Awake", "Character.RPC_Damage", "Character.SetupMaxHealth", "EnemyHud.UpdateHuds",
 				"FejdStartup.ShowConnectError", "LevelEffects.GetColorChanges", "LevelEffects.SetupLevelVisualization",
-				"MonsterAI.OnDamaged", "ZNet.Disconnect", "ZNet.OnNewConnection", "ZNet.RPC_PeerInfo"
+				"MonsterAI.OnDamaged", "ZNet.Awake", "ZNet.Disconnect", "ZNet.OnNewConnection", "ZNet.RPC_PeerInfo"
 			}, PatchedMethods());
 
 			Plugin._buffedDifficulty.Value = BuffedDifficulty.Nightmare;
