@@ -18,7 +18,6 @@ public class ZNet : MonoBehaviour
 		Connecting,
 		Connected,
 		ErrorVersion,
-		ErrorDisconnected,
 		ErrorConnectFailed
 	}
 

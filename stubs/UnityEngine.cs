@@ -157,7 +157,6 @@ namespace UnityEngine
 
 		public Material(Material source)
 		{
-			name = source.name;
 			m_floats = new Dictionary<string, float>(source.m_floats);
 		}
 
@@ -194,8 +193,6 @@ namespace UnityEngine
 		}
 
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-
-		public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
 	}
 
 	public struct Quaternion
@@ -229,8 +226,6 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static void Log(object message) => Console.WriteLine(message);
-
 		public static void LogWarning(object message) => Console.WriteLine(message);
 	}
 }

@@ -41,7 +41,7 @@ namespace Tests
 			Object.Destroy(plugin);
 		}
 
-		protected static void WaitFor(Func<bool> condition, Action? meanwhile = null)
+		protected static void WaitFor(Func<bool> condition, Action meanwhile = null)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
 			while (!condition() && watch.ElapsedMilliseconds < 10000)

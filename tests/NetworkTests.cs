@@ -65,7 +65,7 @@ namespace Tests
 			public readonly string ConfigPath;
 			public readonly int Port;
 
-			public Server(string? config = null)
+			public Server(string config = null)
 			{
 				string folder = Path.Combine(Path.GetTempPath(), "BuffedMonstersServer" + Guid.NewGuid());
 				ConfigPath = Path.Combine(folder, "BepInEx", "config", "seltetor.BuffedMonsters.cfg");
