@@ -106,8 +106,14 @@ namespace Tests
 		private static string ServerConfig(string locked) =>
 			$"[1- ServerSync]\nLock Configuration = {locked}\n[2- General]\nBuff Difficulty = Psychotic\nOverall Damage Multiplier = 0.5\n";
 
-		private static bool IsSourceOfTruth() =>
-			((ServerSync.ConfigSync)typeof(Plugin).GetField("_configSync", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).IsSourceOfTruth;
+		private static ServerSync.ConfigSync ConfigSync() =>
+			(ServerSync.ConfigSync)typeof(Plugin).GetField("_configSync", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+		private static bool IsSourceOfTruth() => ConfigSync().IsSourceOfTruth;
+
+		private static object LocalBaseValue(BepInEx.Configuration.ConfigEntryBase entry) =>
+			((List<ServerSync.OwnConfigEntryBase>)typeof(ServerSync.ConfigSync).GetField("allConfigs", BindingFlags.NonPublic | BindingFlags.Instance)!
+				.GetValue(ConfigSync())!).Find(config => config.BaseConfig == entry).LocalBaseValue;
 
 		private void Connect(Server server)
 		{
@@ -197,7 +203,7 @@ namespace Tests
 			WaitFor(() => Plugin._buffedDifficulty.Value == BuffedDifficulty.Psychotic, znet.Update);
 
 			EditConfig(ConfigPath, "Buff Difficulty = Normal", "Buff Difficulty = Average");
-			plugin.GetComponent<Plugin>().Config.Reload();
+			WaitFor(() => Equals(LocalBaseValue(Plugin._buffedDifficulty), BuffedDifficulty.Average));
 			Assert.Equal(BuffedDifficulty.Psychotic, Plugin._buffedDifficulty.Value);
 
 			znet.Disconnect(znet.GetPeers()[0]);

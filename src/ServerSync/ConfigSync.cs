@@ -30,7 +30,6 @@ class ConfigSync
 	private readonly Dictionary<OwnConfigEntryBase, string> serverValues = new();
 	private ConfigEntryBase? lockedConfig;
 	private bool isSourceOfTruth = true;
-	private bool applyingValues;
 
 	public event Action<bool>? SourceOfTruthChanged;
 
@@ -60,12 +59,12 @@ class ConfigSync
 		allConfigs.Add(syncedEntry);
 		configEntry.SettingChanged += (_, _) =>
 		{
-			if (applyingValues) return;
 			if (serverValues.TryGetValue(syncedEntry, out string serverValue))
 			{
+				if (configEntry.GetSerializedValue() == serverValue) return;
 				// A change from the client's own config file: the server's value stays live.
 				T localValue = configEntry.Value;
-				Apply(syncedEntry, serverValue);
+				configEntry.SetSerializedValue(serverValue);
 				syncedEntry.AssignLocalValue(localValue);
 			}
 			else if (syncedEntry.SynchronizedConfig && ZNet.instance && ZNet.instance.IsServer())
@@ -85,13 +84,6 @@ class ConfigSync
 	internal void AddCustomValue(CustomSyncedValueBase customValue)
 	{
 		allCustomValues.Add(customValue);
-	}
-
-	private void Apply(OwnConfigEntryBase config, string value)
-	{
-		applyingValues = true;
-		config.BaseConfig.SetSerializedValue(value);
-		applyingValues = false;
 	}
 
 	private void SendConfigs(long target)
@@ -142,7 +134,7 @@ class ConfigSync
 			{
 				config.LocalBaseValue ??= config.BaseConfig.BoxedValue;
 				serverValues[config] = value;
-				Apply(config, value);
+				config.BaseConfig.SetSerializedValue(value);
 			}
 			else
 			{
@@ -155,9 +147,7 @@ class ConfigSync
 	{
 		serverValues.Remove(config);
 		if (config.LocalBaseValue == null) return;
-		applyingValues = true;
 		config.BaseConfig.BoxedValue = config.LocalBaseValue;
-		applyingValues = false;
 		config.LocalBaseValue = null;
 	}
 
