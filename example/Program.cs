@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using BuffedMonsters;
@@ -118,7 +119,7 @@ namespace Example
 				$"HUD stars {stars}, visual tier {Math.Max(tier, 1)} (size {size:F1})");
 		}
 
-		private static string Counts(System.Collections.Generic.IEnumerable<string> names) =>
+		private static string Counts(IEnumerable<string> names) =>
 			string.Join(", ", names.GroupBy(name => name).Select(group => $"{group.Count()} {group.Key}"));
 	}
 }
