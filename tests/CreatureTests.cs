@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
 using BuffedMonsters;
 using BuffedMonsters.Utils;
 using Example;
@@ -16,6 +19,10 @@ namespace Tests
 			target.RPC_Damage(0, new HitData { m_damage = 10, m_attacker = attacker });
 			return health - target.GetHealth();
 		}
+
+		private static int DifficultyHandlers() =>
+			((Delegate)typeof(ConfigEntry<BuffedDifficulty>).GetField("SettingChanged", BindingFlags.NonPublic | BindingFlags.Instance)
+				.GetValue(Plugin._buffedDifficulty)).GetInvocationList().Length;
 
 		/// <summary>Hits the boss from full health to none in steps of 0.2% and gives its health at each trigger.</summary>
 		private static List<float> HitDown(Character boss)
@@ -69,6 +76,10 @@ namespace Tests
 			Assert.Equal(600 * scale * troll.GetLevel() / 2, troll.GetMaxHealth(), 0.01f);
 			Assert.Equal(500 * scale, World.Spawn("Eikthyr", default).GetMaxHealth(), 0.01f);
 			Assert.Equal(5000 * scale * 0.65f, World.Spawn("Bonemass", default).GetMaxHealth(), 0.1f);
+
+			int handlers = DifficultyHandlers();
+			World.Spawn("Troll", default);
+			Assert.Equal(handlers, DifficultyHandlers());
 		}
 
 		[Fact]
@@ -78,6 +89,9 @@ namespace Tests
 			Player player = Player.m_localPlayer;
 			Character eikthyr = World.Spawn("Eikthyr", default);
 			Assert.Equal(10 * 2 * 2 * 3 * 0.0999f, Hit(player, eikthyr), 0.001f);
+			int handlers = DifficultyHandlers();
+			Hit(player, eikthyr);
+			Assert.Equal(handlers, DifficultyHandlers());
 			Assert.Equal(10, Hit(player, World.Spawn("Troll", default)), 0.001f);
 			eikthyr.m_name = "Eikthyr";
 			Assert.Equal(10, Hit(player, eikthyr), 0.001f);

@@ -1,4 +1,5 @@
 using System;
+using BepInEx.Configuration;
 using BuffedMonsters.Utils;
 using HarmonyLib;
 using UnityEngine;
@@ -9,6 +10,11 @@ namespace BuffedMonsters.Patches
     [HarmonyPatch]
 	public class CharacterPatch
 	{
+		// The entry whose SettingChanged already has the difficulty handler; both methods add the same one.
+		private static ConfigEntry<BuffedDifficulty> _watchedDifficulty;
+		// One generator for every roll: generators made in the same tick share a time seed on .NET Framework.
+		private static readonly Random _random = new Random();
+
 		[HarmonyPriority(Priority.Low)]
 		[HarmonyPostfix]
 		[HarmonyPatch(typeof(Character),nameof(Character.Awake))]
@@ -29,8 +35,8 @@ namespace BuffedMonsters.Patches
 			int midPivot = Plugin.midLevelChance + highPivot;
 			int lowPivot = Plugin.lowLevelChance + midPivot;
 
-			Random randomMaxValue = new Random();
-			Random randomLevel = new Random();
+			Random randomMaxValue = _random;
+			Random randomLevel = _random;
 			// The roll covers 0 to 99. Rolls 0 to 14 give a high level, 15 to 59 a mid level, and
 			// 60 to 99 a low level.
 			int rndRange = randomMaxValue.Next(0, lowPivot);
@@ -79,34 +85,39 @@ namespace BuffedMonsters.Patches
 			// Only boss attackers whose names start with "$enemy_" get their damage scaled.
 			if (attacker == null || !attacker.IsBoss() || !attacker.m_name.StartsWith("$enemy_")) return true;
 
-			Plugin._buffedDifficulty.SettingChanged += delegate 
+			// The handler is added once per settings entry, not again on every call.
+			if (_watchedDifficulty != Plugin._buffedDifficulty)
 			{
-				var value = Plugin._buffedDifficulty.Value;
-				int diff;
-				switch (value)
+				_watchedDifficulty = Plugin._buffedDifficulty;
+				Plugin._buffedDifficulty.SettingChanged += delegate 
 				{
-					case BuffedDifficulty.Normal:
-						diff = 1;
-						break;
-					case BuffedDifficulty.Average:
-						diff = 3;
-						break;
-					case BuffedDifficulty.Extreme:
-						diff = 4;
-						break;
-					case BuffedDifficulty.Nightmare:
-						diff = 6;
-						break;
-					case BuffedDifficulty.Psychotic:
-						diff = 9;
-						break;
-					default:
-						diff = Plugin.currentDifficulty;
-						break;
-				}
+					var value = Plugin._buffedDifficulty.Value;
+					int diff;
+					switch (value)
+					{
+						case BuffedDifficulty.Normal:
+							diff = 1;
+							break;
+						case BuffedDifficulty.Average:
+							diff = 3;
+							break;
+						case BuffedDifficulty.Extreme:
+							diff = 4;
+							break;
+						case BuffedDifficulty.Nightmare:
+							diff = 6;
+							break;
+						case BuffedDifficulty.Psychotic:
+							diff = 9;
+							break;
+						default:
+							diff = Plugin.currentDifficulty;
+							break;
+					}
 
-				Plugin.currentDifficulty = diff;
-			};
+					Plugin.currentDifficulty = diff;
+				};
+			}
 			switch (Plugin._buffedDifficulty.Value)
 			{
 				case BuffedDifficulty.Normal:
@@ -149,34 +160,39 @@ namespace BuffedMonsters.Patches
 		{
 			if (__instance == null || __instance.IsPlayer() || Player.m_localPlayer == null) return true;
 
-			Plugin._buffedDifficulty.SettingChanged += delegate
+			// The handler is added once per settings entry, not again on every call.
+			if (_watchedDifficulty != Plugin._buffedDifficulty)
 			{
-				var value = Plugin._buffedDifficulty.Value;
-				int diff;
-				switch (value)
+				_watchedDifficulty = Plugin._buffedDifficulty;
+				Plugin._buffedDifficulty.SettingChanged += delegate
 				{
-					case BuffedDifficulty.Normal:
-						diff = 1;
-						break;
-					case BuffedDifficulty.Average:
-						diff = 3;
-						break;
-					case BuffedDifficulty.Extreme:
-						diff = 4;
-						break;
-					case BuffedDifficulty.Nightmare:
-						diff = 6;
-						break;
-					case BuffedDifficulty.Psychotic:
-						diff = 9;
-						break;
-					default:
-						diff = Plugin.currentDifficulty;
-						break;
-				}
+					var value = Plugin._buffedDifficulty.Value;
+					int diff;
+					switch (value)
+					{
+						case BuffedDifficulty.Normal:
+							diff = 1;
+							break;
+						case BuffedDifficulty.Average:
+							diff = 3;
+							break;
+						case BuffedDifficulty.Extreme:
+							diff = 4;
+							break;
+						case BuffedDifficulty.Nightmare:
+							diff = 6;
+							break;
+						case BuffedDifficulty.Psychotic:
+							diff = 9;
+							break;
+						default:
+							diff = Plugin.currentDifficulty;
+							break;
+					}
 
-				Plugin.currentDifficulty = diff;
-			};
+					Plugin.currentDifficulty = diff;
+				};
+			}
 			switch (Plugin._buffedDifficulty.Value)
 			{
 				case BuffedDifficulty.Normal:

@@ -15,6 +15,9 @@ internal class Character_Patch
     [HarmonyPatch(typeof(Character), "Awake")]
     public class CharacterAwake_Patch
     {
+        // One generator for every roll: generators made in the same tick share a time seed on .NET Framework.
+        private static readonly Random _random = new Random();
+
         private static void Postfix(Character __instance)
         {
             if (__instance == null || Player.m_localPlayer == null ||
@@ -24,14 +27,12 @@ internal class Character_Patch
                 : Game.instance.GetPlayerDifficulty(Player.m_localPlayer.transform.position);
             // Difficulty 1 or less is lifted to 2, so currentDifficulty - 1 is never below 1 here.
             BuffedMonsters.currentDifficulty = difficulty <= 1 ? 2 : difficulty;
-            // Example: currentDifficulty 3 and scale 2 give (3-1)*(2-1) = 2. A scale of 1 gives 0
-            // and zeroes every speed below.
-            var difficultyMultiplier = (BuffedMonsters.currentDifficulty - 1) *
+            // Example: currentDifficulty 3 and scale 2 give 1 + (3-1)*(2-1) = 3. A scale of 1
+            // leaves every speed below as it was.
+            var difficultyMultiplier = 1 + (BuffedMonsters.currentDifficulty - 1) *
                                        (BuffedMonsters.buffDifficultyScale.Value - 1);
-            // Only bosses go further; the difficulty above is still stored for other characters.
-            if (!__instance.IsBoss()) return;
             // Buffed Bosses
-            if (BuffedMonsters.berserkMode.Value == BuffedMonsters.Toggle.On &&
+            if (__instance.IsBoss() && BuffedMonsters.berserkMode.Value == BuffedMonsters.Toggle.On &&
                 __instance.m_nview.GetZDO().GetBool(BuffedMonsters.berserkOn))
             {
                 __instance.m_speed *= difficultyMultiplier;
@@ -62,15 +63,14 @@ internal class Character_Patch
                 var midChance = BuffedMonsters.midChance;
                 var lowChance = BuffedMonsters.lowChance;
                 var nextBuff = highChance + midChance + lowChance;
-                var r = new Random();
-                var r1 = new Random();
-                var buffChance = r.Next(1, nextBuff + 1);
+                var r = _random;
+                var r1 = _random;
+                var buffChance = r.Next(0, nextBuff);
                 var newBuff = 0;
 
-                // Bucket pick: buffChance runs 1..nextBuff; subtracting each weight in turn lands
+                // Bucket pick: buffChance runs 0..nextBuff-1; subtracting each weight in turn lands
                 // it in the first bucket that drives it below zero. With weights 5/3/2, a roll of
-                // 1..4 goes high, 5..7 mid, 8..9 low, but a roll of exactly 5, 8 or 10 hits zero,
-                // not below, and falls through to the next bucket or to newBuff 0.
+                // 0..4 goes high, 5..7 mid, 8..9 low.
                 if ((buffChance -= highChance) < 0)
                     newBuff = r1.Next(BuffedMonsters.highBuffed, BuffedMonsters.highestBuffed + 1);
                 else if ((buffChance -= midChance) < 0)
@@ -109,7 +109,7 @@ internal class Character_Patch
                     monsterAI.m_minAttackInterval /= 2f;
                     __instance.m_nview.GetZDO().Set(BuffedMonsters.berserkOn, true);
                     __instance.m_nview.m_zdo.m_zdoMan.ForceSendZDO(ZNetView.Everybody, __instance.GetZDOID());
-                    MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
+                    MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
                         $"<size=34>{__instance.m_name} Berserk Blood Has Awakened!!!</size>");
                 }
             }

@@ -87,8 +87,8 @@ internal class LevelEffects_Patch
             hue = levelSetup.m_hue;
             saturation = levelSetup.m_saturation;
             value = levelSetup.m_value;
-
-            return true;
+            // The tier's colours stand; the original method would overwrite them by raw level.
+            return false;
         }
     }
 }
