@@ -35,18 +35,16 @@ namespace BuffedMonsters.Patches
 			int midPivot = Plugin.midLevelChance + highPivot;
 			int lowPivot = Plugin.lowLevelChance + midPivot;
 
-			Random randomMaxValue = _random;
-			Random randomLevel = _random;
 			// The roll covers 0 to 99. Rolls 0 to 14 give a high level, 15 to 59 a mid level, and
 			// 60 to 99 a low level.
-			int rndRange = randomMaxValue.Next(0, lowPivot);
+			int rndRange = _random.Next(0, lowPivot);
 
 			int rndLevel = 0;
 			rndRange -= highPivot;
-			//Hight level mobs - x% elites
+			//High level mobs - x% elites
 			if (rndRange < 0)
 			{
-				rndLevel = randomLevel.Next(Plugin.highLevel, Plugin.maxLevel + 1);
+				rndLevel = _random.Next(Plugin.highLevel, Plugin.maxLevel + 1);
 			}
 			else
 			{
@@ -54,7 +52,7 @@ namespace BuffedMonsters.Patches
 				//mid level mobs - x% elites
 				if (rndRange < 0)
 				{
-					rndLevel = randomLevel.Next(Plugin.midLevel, Plugin.highLevel);
+					rndLevel = _random.Next(Plugin.midLevel, Plugin.highLevel);
 				}
 				else
 				{
@@ -62,7 +60,7 @@ namespace BuffedMonsters.Patches
 					//Low level mobs - default
 					if (rndRange < 0)
 					{
-						rndLevel = randomLevel.Next(Plugin.lowLevel, Plugin.midLevel);
+						rndLevel = _random.Next(Plugin.lowLevel, Plugin.midLevel);
 					}
 				}
 			}
@@ -134,9 +132,6 @@ namespace BuffedMonsters.Patches
 					break;
 				case BuffedDifficulty.Psychotic:
 					Plugin.currentDifficulty = 9;
-					break;
-				default:
-					Plugin.currentDifficulty = Plugin.currentDifficulty;
 					break;
 			}
 			//Fix differences between buffs and configurations, without the fix Normal (x1) doesn't do any changes.
@@ -210,9 +205,6 @@ namespace BuffedMonsters.Patches
 				case BuffedDifficulty.Psychotic:
 					Plugin.currentDifficulty = 9;
 					break;
-				default:
-					Plugin.currentDifficulty = Plugin.currentDifficulty;
-					break;
 			}
 			//Fix differences between buffs and configurations, without the fix Normal (x1) doesn't do any changes.
 			Plugin.currentDifficulty = Plugin.currentDifficulty <= 1 ? 2 : Plugin.currentDifficulty;
@@ -220,8 +212,7 @@ namespace BuffedMonsters.Patches
 			// Health scale is (d-1)*d: 2 for Normal, 6 for Average, 72 for Psychotic.
 			var scale = (Plugin.currentDifficulty - 1f) * Plugin.currentDifficulty;
 
-			float maxHealth = __instance.m_health;
-			maxHealth = Utils.Helper.ChangeHealth(__instance, maxHealth, scale);
+			float maxHealth = Utils.Helper.ChangeHealth(__instance, __instance.m_health, scale);
 			// Health is never set below the prefab's base health.
 			maxHealth = maxHealth > __instance.m_health ? maxHealth : __instance.m_health;
 			__instance.SetMaxHealth(maxHealth);
