@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using UnityEngine;
-using BuffedMonsters.Patches;
-using BuffedMonsters.Utils;
 
 namespace BuffedMonsters.Patches
 {

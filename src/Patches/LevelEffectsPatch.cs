@@ -1,4 +1,3 @@
-using System;
 using HarmonyLib;
 using UnityEngine;
 
@@ -53,15 +52,15 @@ namespace BuffedMonsters.Patches
                 }
                 else
                 {
-                    Material[] sharedMaterials2 = __instance.m_mainRender.sharedMaterials;
+                    Material[] sharedMaterials = __instance.m_mainRender.sharedMaterials;
                     // The shared material is copied before tinting so that the prefab's base
                     // material is left untouched.
-                    sharedMaterials2[0] = new Material(sharedMaterials2[0]);
-                    sharedMaterials2[0].SetFloat("_Hue", levelSetup.m_hue);
-                    sharedMaterials2[0].SetFloat("_Saturation", levelSetup.m_saturation);
-                    sharedMaterials2[0].SetFloat("_Value", levelSetup.m_value);
-                    __instance.m_mainRender.sharedMaterials = sharedMaterials2;
-                    LevelEffects.m_materials[key] = sharedMaterials2[0];
+                    sharedMaterials[0] = new Material(sharedMaterials[0]);
+                    sharedMaterials[0].SetFloat("_Hue", levelSetup.m_hue);
+                    sharedMaterials[0].SetFloat("_Saturation", levelSetup.m_saturation);
+                    sharedMaterials[0].SetFloat("_Value", levelSetup.m_value);
+                    __instance.m_mainRender.sharedMaterials = sharedMaterials;
+                    LevelEffects.m_materials[key] = sharedMaterials[0];
                 }
             }
             if (__instance.m_baseEnableObject)

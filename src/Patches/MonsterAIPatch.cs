@@ -26,8 +26,8 @@ public class MonsterAIPatch
         {
             case "$enemy_eikthyr":
             {
-                var prefab1 = ZNetScene.instance.GetPrefab("Neck");
-                var prefab2 = ZNetScene.instance.GetPrefab("Boar");
+                var neckPrefab = ZNetScene.instance.GetPrefab("Neck");
+                var boarPrefab = ZNetScene.instance.GetPrefab("Boar");
                 var skeleton = ZNetScene.instance.GetPrefab("fx_summon_skeleton");
 
                 // GetHealthPercentage is a 0–1 fraction. Each case is a narrow band, e.g.
@@ -40,25 +40,25 @@ public class MonsterAIPatch
                     {
                         // The bound i <= 0 gives a single pass: one Neck here and one Boar below
                         // per qualifying hit.
-                        if (prefab1 != null)
+                        if (neckPrefab != null)
                             for (var i = 0; i <= 0; i++)
                             {
                                 // The flag goes on the shared prefab before the copy is made, so
                                 // the copy hunts the player; the reset below clears it.
-                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
+                                neckPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 // Creatures land within 6 units of the boss. The summon effect is
                                 // placed at the same spot so it plays where each creature appears.
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
-                                Object.Instantiate(prefab1, location, Quaternion.identity);
+                                Object.Instantiate(neckPrefab, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
                             }
 
-                        if (prefab2 != null)
+                        if (boarPrefab != null)
                             for (var i = 0; i <= 0; i++)
                             {
-                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
+                                boarPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
-                                Object.Instantiate(prefab2, location, Quaternion.identity);
+                                Object.Instantiate(boarPrefab, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
                             }
 
@@ -70,21 +70,21 @@ public class MonsterAIPatch
                     // Same wave as the 0.85 band; only the health window changes.
                     case <= 0.6 when character.GetHealthPercentage() >= 0.59:
                     {
-                        if (prefab1 != null)
+                        if (neckPrefab != null)
                             for (var i = 0; i <= 0; i++)
                             {
-                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
+                                neckPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
-                                Object.Instantiate(prefab1, location, Quaternion.identity);
+                                Object.Instantiate(neckPrefab, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
                             }
 
-                        if (prefab2 != null)
+                        if (boarPrefab != null)
                             for (var i = 0; i <= 0; i++)
                             {
-                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
+                                boarPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
-                                Object.Instantiate(prefab2, location, Quaternion.identity);
+                                Object.Instantiate(boarPrefab, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
                             }
 
@@ -94,21 +94,21 @@ public class MonsterAIPatch
                     // Third and last Eikthyr wave.
                     case <= 0.3 when character.GetHealthPercentage() >= 0.29:
                     {
-                        if (prefab1 != null)
+                        if (neckPrefab != null)
                             for (var i = 0; i <= 0; i++)
                             {
-                                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
+                                neckPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
-                                Object.Instantiate(prefab1, location, Quaternion.identity);
+                                Object.Instantiate(neckPrefab, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
                             }
 
-                        if (prefab2 != null)
+                        if (boarPrefab != null)
                             for (var i = 0; i <= 0; i++)
                             {
-                                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
+                                boarPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = true;
                                 var location = Helper.GetRandomLocationWithinRadius(character.transform.position, 6.0f);
-                                Object.Instantiate(prefab2, location, Quaternion.identity);
+                                Object.Instantiate(boarPrefab, location, Quaternion.identity);
                                 Object.Instantiate(skeleton, location, Quaternion.identity);
                             }
 
@@ -119,8 +119,8 @@ public class MonsterAIPatch
 
                 // Runs on every Eikthyr hit, whether or not a band matched, so both prefab flags
                 // are false when the call ends.
-                prefab1.GetComponent<MonsterAI>().m_enableHuntPlayer = false;
-                prefab2.GetComponent<MonsterAI>().m_enableHuntPlayer = false;
+                neckPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = false;
+                boarPrefab.GetComponent<MonsterAI>().m_enableHuntPlayer = false;
 
                 break;
             }

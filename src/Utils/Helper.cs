@@ -40,13 +40,13 @@ namespace BuffedMonsters.Utils
         
         public static int GetPlayersInRange(Vector3 position, float radius)
         {
-	        int num = Player.GetPlayersInRangeXZ(position, radius);
+	        int playersInRange = Player.GetPlayersInRangeXZ(position, radius);
 	        // Never returns fewer than one player, so callers can divide or scale by the result.
-	        if (num < 1) //Hard limits
+	        if (playersInRange < 1) //Hard limits
 	        {
-		        num = 1;
+		        playersInRange = 1;
 	        }
-	        return num;
+	        return playersInRange;
         }
         
     }

@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using UnityEngine.UI;
 
 namespace BuffedMonsters.Utils
 {
@@ -16,8 +14,8 @@ namespace BuffedMonsters.Utils
 		[HarmonyPrefix]
 		private static void OnNewConnection_Prefix(ZNetPeer peer, ref ZNet __instance)
 		{
-			Logging.LogDebug($"Registering version RPC Handler..");
-			peer.m_rpc.Register<ZPackage>(@"BuffedMonsters_VersionCheck", (Action<ZRpc, ZPackage>)RpcHandlers.RPC_BuffedMonsters_Version);
+			Logging.LogDebug("Registering version RPC Handler..");
+			peer.m_rpc.Register<ZPackage>(@"BuffedMonsters_VersionCheck", RpcHandlers.RPC_BuffedMonsters_Version);
 			Logging.LogDebug("Invoking version check..");
 			ZPackage vpackage = new ZPackage();
 			vpackage.Write(Plugin.modVersion);
@@ -36,8 +34,7 @@ namespace BuffedMonsters.Utils
 			// The font is allowed to shrink so the extra version lines fit inside the panel.
 			__instance.m_connectionFailedError.resizeTextMaxSize = 25;
 			__instance.m_connectionFailedError.resizeTextMinSize = 15;
-			Text connectionFailedError = __instance.m_connectionFailedError;
-			connectionFailedError.text += "\n" + Plugin.connectionError;
+			__instance.m_connectionFailedError.text += "\n" + Plugin.connectionError;
 		}
         
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.Disconnect))]
@@ -63,10 +60,7 @@ namespace BuffedMonsters.Utils
 	        {
 		        if (!__instance.IsServer() || RpcHandlers.ValidatedPeers.Contains(rpc)) return true;
 		        Logging.LogWarning($"Peer ({rpc.m_socket.GetHostName()}) never sent version or couldn't due to previous disconnect, disconnecting..");
-		        rpc.Invoke(@"Error", new object[]
-		        {
-			        3
-		        });
+		        rpc.Invoke(@"Error", 3);
 		        return false;
 	        }
 	        
@@ -75,10 +69,7 @@ namespace BuffedMonsters.Utils
 	        /// </summary>
 	        private static void Postfix()
 	        {
-		        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), @"RequestAdminSync", new object[]
-		        {
-			        new ZPackage()
-		        });
+		        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), @"RequestAdminSync", new ZPackage());
 	        }
         }
         
@@ -103,10 +94,7 @@ namespace BuffedMonsters.Utils
 				        return;
 			        }
 			        Logging.LogWarning($"Peer ({rpc.m_socket.GetHostName()}) has incompatible version, disconnecting..");
-			        rpc.Invoke(@"Error", new object[]
-			        {
-				        3
-			        });
+			        rpc.Invoke(@"Error", 3);
 		        }
 		        else
 		        {
