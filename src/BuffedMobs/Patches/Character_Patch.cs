@@ -20,8 +20,7 @@ internal class Character_Patch
 
         private static void Postfix(Character __instance)
         {
-            if (__instance == null || Player.m_localPlayer == null ||
-                __instance == null || __instance.IsPlayer()) return;
+            if (__instance == null || Player.m_localPlayer == null || __instance.IsPlayer()) return;
             var difficulty = BuffedMonsters.forceBuffed
                 ? BuffedMonsters.buffDifficultyScale.Value
                 : Game.instance.GetPlayerDifficulty(Player.m_localPlayer.transform.position);
@@ -63,20 +62,18 @@ internal class Character_Patch
                 var midChance = BuffedMonsters.midChance;
                 var lowChance = BuffedMonsters.lowChance;
                 var nextBuff = highChance + midChance + lowChance;
-                var r = _random;
-                var r1 = _random;
-                var buffChance = r.Next(0, nextBuff);
+                var buffChance = _random.Next(0, nextBuff);
                 var newBuff = 0;
 
                 // Bucket pick: buffChance runs 0..nextBuff-1; subtracting each weight in turn lands
                 // it in the first bucket that drives it below zero. With weights 5/3/2, a roll of
                 // 0..4 goes high, 5..7 mid, 8..9 low.
                 if ((buffChance -= highChance) < 0)
-                    newBuff = r1.Next(BuffedMonsters.highBuffed, BuffedMonsters.highestBuffed + 1);
+                    newBuff = _random.Next(BuffedMonsters.highBuffed, BuffedMonsters.highestBuffed + 1);
                 else if ((buffChance -= midChance) < 0)
-                    newBuff = r1.Next(BuffedMonsters.midBuffed, BuffedMonsters.highBuffed);
+                    newBuff = _random.Next(BuffedMonsters.midBuffed, BuffedMonsters.highBuffed);
                 else if ((buffChance -= lowChance) < 0)
-                    newBuff = r1.Next(BuffedMonsters.lowBuffed, BuffedMonsters.midBuffed);
+                    newBuff = _random.Next(BuffedMonsters.lowBuffed, BuffedMonsters.midBuffed);
 
                 __instance.SetLevel(newBuff);
                 // Health is rebuilt after SetLevel so the new level feeds the patched
@@ -152,9 +149,8 @@ internal class Character_Patch
             // Unlike Awake, the full scale is used here, not scale - 1.
             var difficultyMultiplier = (BuffedMonsters.currentDifficulty - 1) *
                                        BuffedMonsters.buffDifficultyScale.Value;
-            var maxHealth = __instance.m_health;
             // Scaling Max Health
-            maxHealth = BuffedMonsters.ChangeHealth(__instance, maxHealth, difficultyMultiplier);
+            var maxHealth = BuffedMonsters.ChangeHealth(__instance, __instance.m_health, difficultyMultiplier);
             // Health never falls below the base m_health.
             maxHealth = maxHealth > __instance.m_health ? maxHealth : __instance.m_health;
             __instance.SetMaxHealth(maxHealth);

@@ -16,14 +16,14 @@ internal class EnemyHud_Patch
     {
         private static void Postfix(ref EnemyHud __instance, ref Player player, ref float dt)
         {
-            foreach (var KeyValuePair in __instance.m_huds)
+            foreach (var keyValuePair in __instance.m_huds)
             {
                 // Markers follow the buff thresholds rather than the game's level numbers.
-                var gameobjectsLOL = KeyValuePair.Value;
-                var level = gameobjectsLOL.m_character.GetLevel();
+                var hudData = keyValuePair.Value;
+                var level = hudData.m_character.GetLevel();
                 // The first marker shows from midBuffed, the second from highBuffed.
-                if (gameobjectsLOL.m_level2) gameobjectsLOL.m_level2.gameObject.SetActive(level > BuffedMonsters.midBuffed - 1);
-                if (gameobjectsLOL.m_level3) gameobjectsLOL.m_level3.gameObject.SetActive(level > BuffedMonsters.highBuffed - 1);
+                if (hudData.m_level2) hudData.m_level2.gameObject.SetActive(level > BuffedMonsters.midBuffed - 1);
+                if (hudData.m_level3) hudData.m_level3.gameObject.SetActive(level > BuffedMonsters.highBuffed - 1);
             }
         }
     }

@@ -36,9 +36,9 @@ internal class LevelEffects_Patch
             {
                 // Materials are cached per name and tier so every same-tier copy shares one tinted
                 // material.
-                var characterName = __instance.m_character.m_name + level;
+                var key = __instance.m_character.m_name + level;
                 Material material;
-                if (!LevelEffects.m_materials.TryGetValue(characterName, out material))
+                if (!LevelEffects.m_materials.TryGetValue(key, out material))
                 {
                     var sharedMaterials = __instance.m_mainRender.sharedMaterials;
                     // Copying before the tint leaves the prefab's shared material as it was.
@@ -47,7 +47,7 @@ internal class LevelEffects_Patch
                     sharedMaterials[0].SetFloat("_Saturation", levelSetup.m_saturation);
                     sharedMaterials[0].SetFloat("_Value", levelSetup.m_value);
                     __instance.m_mainRender.sharedMaterials = sharedMaterials;
-                    LevelEffects.m_materials[characterName] = sharedMaterials[0];
+                    LevelEffects.m_materials[key] = sharedMaterials[0];
                 }
                 else
                 {
