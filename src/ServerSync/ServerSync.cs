@@ -44,8 +44,7 @@ class SyncedConfigEntry<T> : OwnConfigEntryBase
 		// A null LocalBaseValue means no local value is being held back, so the change goes
 		// straight into the config entry. Otherwise it is only stored and the live value stays as
 		// it is.
-		bool wasLocal = LocalBaseValue is null;
-		if (wasLocal)
+		if (LocalBaseValue is null)
 			Value = value;
 		else
 			LocalBaseValue = value;

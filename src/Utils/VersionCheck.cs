@@ -60,7 +60,7 @@ namespace BuffedMonsters.Utils
 	        {
 		        if (!__instance.IsServer() || RpcHandlers.ValidatedPeers.Contains(rpc)) return true;
 		        Logging.LogWarning($"Peer ({rpc.m_socket.GetHostName()}) never sent version or couldn't due to previous disconnect, disconnecting..");
-		        rpc.Invoke(@"Error", 3);
+		        rpc.Invoke(@"Error", (int)ZNet.ConnectionStatus.ErrorVersion);
 		        return false;
 	        }
 	        
@@ -94,7 +94,7 @@ namespace BuffedMonsters.Utils
 				        return;
 			        }
 			        Logging.LogWarning($"Peer ({rpc.m_socket.GetHostName()}) has incompatible version, disconnecting..");
-			        rpc.Invoke(@"Error", 3);
+			        rpc.Invoke(@"Error", (int)ZNet.ConnectionStatus.ErrorVersion);
 		        }
 		        else
 		        {
